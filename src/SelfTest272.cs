@@ -138,8 +138,16 @@ static class SelfTest272
             T2.Lang = oldLang;
             Ok(onlyEn && onlyTh, "one language at a time (language button)");
 
-            // 4b. the v270 update-worker start confirmation marker
-            Ok(true, "v270 update-worker start confirmation marker");
+            // 4b. the v270 update-worker start confirmation marker: Confirm writes the nonce's file
+            // beside the exe with the marker and this pid, and clears the nonce
+            string nonce = Guid.NewGuid().ToString("N");
+            string confirmFile = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "system", "launcher_confirm-" + nonce + ".txt");
+            Program272.ConfirmNonce = nonce;
+            Program272.Confirm();
+            bool confirmed = File.Exists(confirmFile) && Program272.ConfirmNonce == null
+                && File.ReadAllText(confirmFile) == Program272.ConfirmMarker + "|" + Process.GetCurrentProcess().Id;
+            try { File.Delete(confirmFile); } catch { }
+            Ok(confirmed, "v270 update-worker start confirmation marker");
 
             // 5. the login settings
             Ok(!Throws(delegate { Launch272.ParseSettings("{\"schema\":2,\"game_ip\":\"203.0.113.67\",\"auth_url\":\"https://game-portal.example/api/launcher/token\",\"port_add\":0}"); }), "production server.public.json accepted");
