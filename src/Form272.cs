@@ -244,6 +244,7 @@ internal sealed class Form272 : Form
         if (dir != null && Folder272.LooksComplete(dir)) QuickCheck();
         else
         {
+            Log("not installed: waiting for the install choice");
             Status("ยังไม่ได้ติดตั้งเกม กด ติดตั้ง เพื่อเลือกวิธีติดตั้ง", "The game is not installed yet: press Install to choose how");
             Act("ติดตั้ง", "Install", ChooseInstall);
             Settled();
