@@ -332,7 +332,7 @@ internal sealed class Form272 : Form
                 if (err != null)
                 {
                     Log("DOWNLOAD FAILED " + err);
-                    if (ct.IsCancellationRequested) Ui(() => Paused(Install)); else Ui(() => Fail(err, Install));
+                    Stopped(err, ct);
                     return;
                 }
                 var still = inst.Check(false, false, ct);
@@ -347,6 +347,13 @@ internal sealed class Form272 : Form
             if (inst.SelfReplaced) { Ui(Restart); return; }
             Ui(Ready);
         }, Install);
+    }
+
+    // An Installer message ends the step: the pause button's "Paused" offers to go on, any
+    // other message offers the install again.
+    private void Stopped(string err, CancellationToken ct)
+    {
+        if (ct.IsCancellationRequested) Ui(() => Paused(Install)); else Ui(() => Fail(err, Install));
     }
 
     // The v270 folder in place: cache the pieces, then patch it once the feed says play.
@@ -370,7 +377,7 @@ internal sealed class Form272 : Form
         if (err != null)
         {
             Log("INPLACE FAILED " + err);
-            if (ct.IsCancellationRequested) Ui(() => Paused(Install)); else Ui(() => Fail(err, Install));
+            Stopped(err, ct);
             return false;
         }
         Log("PREPARED v270 folder untouched, cache complete " + T2.Gb(ip.CacheBytes) + ", PLAY " + (feed.Play ? "true" : "false"));
