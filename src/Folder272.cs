@@ -5,8 +5,9 @@ using System.Linq;
 // Where the game may be installed.
 internal static class Folder272
 {
-    // what a fresh setup folder may hold besides nothing: the launcher, its zip and our own log
-    static readonly string[] SetupFiles = { "system", "TortaTor.exe", "TortaTor-Setup.zip", Path.Combine("system", "launcher272_log.txt") };
+    // what a fresh setup folder may hold besides nothing: the launcher, its zip, our own log and pid file
+    static readonly string[] SetupFiles = { "system", "TortaTor.exe", "TortaTor-Setup.zip", Path.Combine("system", "launcher272_log.txt"),
+        Path.Combine("system", "launcher272.pid") };
 
     static bool V270Like(string d)
     {

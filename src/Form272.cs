@@ -19,7 +19,7 @@ internal sealed class Form272 : Form
     private static readonly Color Accent = Color.FromArgb(215, 112, 48);
     private static readonly Color Soft = Color.FromArgb(241, 226, 205);
 
-    private readonly string feedUrl, shot;
+    private readonly string feedUrl, shot, dirArg;
     private string dir, mode, seed;
     private Feed feed;
     private CancellationTokenSource cts;
@@ -39,7 +39,7 @@ internal sealed class Form272 : Form
     public Form272(string feedUrl, string dir, string mode, string seed, string screenshot)
     {
         this.feedUrl = feedUrl;
-        this.dir = dir == null ? null : Path.GetFullPath(dir).TrimEnd('\\');
+        this.dir = dirArg = dir == null ? null : Path.GetFullPath(dir).TrimEnd('\\');
         this.mode = mode;
         this.seed = seed;
         shot = screenshot;
@@ -301,7 +301,8 @@ internal sealed class Form272 : Form
     }
 
     // The same steps as Headless: in place first when chosen, then check, seed, download
-    // and check again.
+    // and check again. A folder already ours takes the normal steps whatever mode was
+    // remembered; the v270 steps only tidy it while the feed still carries the recipes.
     private void Install()
     {
         Act(null, null, null);
@@ -309,7 +310,7 @@ internal sealed class Form272 : Form
         string d = dir, m = mode, s = seed;
         Work(() =>
         {
-            if (m == "inplace") { if (!InPlaceSteps(d)) return; }
+            if (m == "inplace" && (!Folder272.IsOurs(d) || InPlace.Available(feed))) { if (!InPlaceSteps(d)) return; }
             else
             {
                 string sug, refused = Folder272.Check(d, out sug);
@@ -394,11 +395,13 @@ internal sealed class Form272 : Form
         return true;
     }
 
-    // The download replaced the running launcher: the new one takes over.
+    // The download replaced the running launcher: the new one takes over, on the feed and
+    // folder this start was given.
     private void Restart()
     {
         Log("launcher replaced, restarting");
-        Process.Start(Application.ExecutablePath, "--updated");
+        Process.Start(Application.ExecutablePath, "--updated" + (feedUrl == null ? "" : " --feed \"" + feedUrl + "\"")
+            + (dirArg == null ? "" : " --dir \"" + dirArg + "\""));
         Close();
     }
 

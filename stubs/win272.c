@@ -148,6 +148,24 @@ static int copy_move(const char *from, const char *to, const struct stat *st, in
     return 0;
 }
 
+/* Windows lets a running program's image be renamed but not overwritten. Mono maps the image it
+ * runs, so a target listed in /proc/self/maps is this process's own image. */
+static int running_image(const char *path)
+{
+    char real[PATH_MAX], *line = NULL, *p;
+    size_t cap = 0;
+    int hit = 0;
+    FILE *f;
+    if (!realpath(path, real) || !(f = fopen("/proc/self/maps", "r"))) return 0;
+    while (!hit && getline(&line, &cap, f) > 0) {
+        line[strcspn(line, "\n")] = 0;
+        hit = (p = strchr(line, '/')) && strcmp(p, real) == 0;
+    }
+    free(line);
+    fclose(f);
+    return hit;
+}
+
 int MoveFileEx(const wchar16 *wfrom, const wchar16 *wto, int flags)
 {
     char *from = utf16_to_utf8(wfrom), *to = utf16_to_utf8(wto), *p;
@@ -159,6 +177,7 @@ int MoveFileEx(const wchar16 *wfrom, const wchar16 *wto, int flags)
     for (p = to; *p; p++) if (*p == '\\') *p = '/';
     if (lstat(from, &st) < 0) { e = errno; goto out; }
     if (!(flags & 1) && lstat(to, &dst) == 0) { e = EEXIST; goto out; }
+    if (running_image(to)) { e = EACCES; goto out; }
     if (rename(from, to) < 0) {
         e = errno;
         if (e == EXDEV) e = copy_move(from, to, &st, flags & 8);

@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 using static Stand;
 
@@ -28,6 +31,22 @@ public class JobTests
         var confirm = Path.Combine(Bin, "system", "launcher_confirm-" + nonce + ".txt");
         Assert.StartsWith(Program272.ConfirmMarker + "|", File.ReadAllText(confirm));
         File.Delete(confirm);
+
+        // a folder updated in place, then a newer feed without the v270 patch: Update ends Ready
+        var old = Copy(s.V270, s.Dir("window_inplace"));
+        Assert.Contains("UPDATED in place", s.Run("--headless --mode inplace --update --dir " + Q(old) + " --feed " + s.Feed("p1")).Item1);
+        Form272 form = null;
+        var ui = new Thread(() => { form = new Form272(s.Feed("v2"), old, "inplace", null, null); Application.Run(form); });
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        Func<string, object> field = n => form == null ? null : typeof(Form272).GetField(n, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+        Func<Func<bool>, bool> wait = c => { var sw = Stopwatch.StartNew(); while (!c() && sw.Elapsed.TotalSeconds < 60) Thread.Sleep(100); return c(); };
+        Assert.True(wait(() => field("action") != null), "no Update offered");
+        form.Invoke((Action)field("action"));
+        bool ready = wait(() => (bool)field("startAllowed"));
+        form.Invoke((Action)form.Close);
+        ui.Join();
+        Assert.True(ready, File.ReadAllText(Path.Combine(old, "system", "launcher272_log.txt")));
     }
 
     [Fact]
@@ -82,14 +101,24 @@ public class JobTests
     }
 
     [Fact]
-    public void EstimateGivesTheFiguresOfEachWayIn()
+    public void EstimateGivesTheFiguresOfEachWayInAndChangesNothing()
     {
-        var r = s.Run("--headless --estimate --seed " + Q(s.Game) + " --dir " + Q(s.Dir("estimate")) + " --feed " + s.Feed("p1"));
+        // a 100 MB file of zeros (sparse) in the game and in the seed folder, so the figures show
+        string game = Copy(s.Game, s.Dir("estgame")), seed = s.Dir("estseed"), dir = s.Dir("estimate");
+        foreach (var d in new[] { game, seed })
+        {
+            Directory.CreateDirectory(Path.Combine(d, "Data"));
+            using (var f = File.Create(Path.Combine(d, "Data", "Zero.wz"))) f.SetLength(100000000);
+        }
+        UpdateServer.Make(game, Path.Combine(s.Root, "www", "est"), new UpdateServer.Options { V270 = s.V270 });
+        var r = s.Run("--headless --estimate --seed " + Q(seed) + " --dir " + Q(dir) + " --feed " + s.Feed("est"));
         Assert.Equal(0, r.Item2);
-        Assert.Contains("ESTIMATE full download", r.Item1);
-        Assert.Contains("ESTIMATE GMS seed", r.Item1);
-        Assert.Contains("ESTIMATE in-place v270 patch", r.Item1);
-        Assert.DoesNotContain("ESTIMATE in-place", s.Run("--headless --estimate --dir " + Q(s.Dir("estimate")) + " --feed " + s.Feed("full")).Item1);
+        Assert.Contains("ESTIMATE full download 0.10 GB", r.Item1);
+        Assert.Contains("ESTIMATE GMS seed " + seed + ": copy 0.10 GB (same path + size), download 0.00 GB", r.Item1);
+        Assert.Contains("ESTIMATE in-place v270 patch: download 0.00 GB, peak extra disk 0.11 GB", r.Item1);
+        Assert.DoesNotContain("ESTIMATE in-place", s.Run("--headless --estimate --dir " + Q(dir) + " --feed " + s.Feed("full")).Item1);
+        // the folder the estimates looked at still takes the install
+        s.Installed("estimate");
     }
 
     [Fact]
@@ -147,10 +176,9 @@ public class JobTests
     public void SelfTestPassesAllButTheChecksThatNeedWindows()
     {
         var r = s.Run("--self-test", null, 150);
-        var fails = r.Item1.Split('\n').Where(l => l.StartsWith("FAIL ")).ToList();
         // no Program Files on Linux, and mono reads no window title (README)
-        Assert.True(fails.All(l => l.StartsWith("FAIL refuse Program Files") || l.StartsWith("FAIL game window title")), string.Join("\n", fails));
-        Assert.Contains("PASS v270 update-worker start confirmation marker", r.Item1);
-        Assert.Contains("PASS read-only game file replaced", r.Item1);
+        Assert.Equal(new[] { "FAIL refuse Program Files", "FAIL game window title MapleStoryVN (x64) -> TortaTor (got 'null')" },
+            r.Item1.Split('\n').Where(l => l.StartsWith("FAIL ")));
+        Assert.Contains("\nSELFTEST FAIL 2\n", r.Item1);
     }
 }

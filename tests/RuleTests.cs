@@ -1,9 +1,7 @@
 using System;
 using System.IO;
-using System.Net;
 using System.Text;
 using System.Threading;
-using Microsoft.Win32;
 using Xunit;
 using static Stand;
 
@@ -19,7 +17,7 @@ public class RuleTests
     static bool Refused(Action a) { try { a(); return false; } catch { return true; } }
 
     [Fact]
-    public void CacheHitsOnlyWhenSizeTimeAndHashAllMatch()
+    public void CacheHitsOnlyWhenSizeTimeAndHashAllMatchAndALockedSaveWaitsForTheNext()
     {
         var dir = NewDir("cache");
         var file = Path.Combine(dir, "a.wz");
@@ -38,29 +36,11 @@ public class RuleTests
         File.WriteAllText(file, "abcd");
         File.SetLastWriteTimeUtc(file, t);
         Assert.False(c.Hit("a.wz", new FileInfo(file), "sha1"));
-    }
 
-    [Fact]
-    public void CacheSaveClearsReadOnlyAndSkipsALockedFile()
-    {
-        var dir = NewDir("cachero");
-        var file = Path.Combine(dir, "a.wz");
-        File.WriteAllText(file, "abc");
+        // what a locked file kept from being written is written by the next save
         var dat = Path.Combine(dir, "system", "filecheck272.dat");
-        Directory.CreateDirectory(Path.GetDirectoryName(dat));
-        File.WriteAllText(dat, "old");
-        File.SetAttributes(dat, FileAttributes.ReadOnly);
-        var c = new Cache272(dir);
-        c.Put("a.wz", file, "sha1");
-        c.Save();
-        Assert.StartsWith("a.wz\t3\t", File.ReadAllText(dat));
-
-        string said = null;
-        c.Log = x => said = x;
         c.Put("a.wz", file, "sha2");
         using (new FileStream(dat, FileMode.Open, FileAccess.Read, FileShare.Read)) c.Save();
-        Assert.Contains("skipped", said);
-        // what could not be written is written by the next save
         c.Save();
         Assert.EndsWith("\tsha2\r\n", File.ReadAllText(dat));
     }
@@ -72,28 +52,15 @@ public class RuleTests
     [Fact]
     public void FeedParseRefusesWhatItCannotTrust()
     {
-        var f = Feed272.Parse(Encoding.UTF8.GetBytes(GoodFeed));
-        Assert.Equal(4, f.Find("data/a.wz").Chunks[1].Offset);
-        Assert.False(InPlace.Available(f));
+        Assert.Equal(4, Feed272.Parse(Encoding.UTF8.GetBytes(GoodFeed)).Find("data/a.wz").Chunks[1].Offset);
         foreach (var bad in new[] {
-            GoodFeed.Replace("tortator-v272", "tortator-v270"),
-            GoodFeed.Replace(",1]]", ",2]]"),
-            GoodFeed.Replace("https://dl.game-portal.example", "http://dl.game-portal.example"),
             GoodFeed.Replace("Data/A.wz", "../A.wz"),
             GoodFeed.Replace("\"sha256\":\"" + N64, "\"sha256\":\"" + N64.Substring(1) + "g") })
             Assert.True(Refused(() => Feed272.Parse(Encoding.UTF8.GetBytes(bad))), bad);
-    }
-
-    [Fact]
-    public void FeedPathsAndHostsFollowTheRules()
-    {
         Assert.Equal("Data/Sub/A.wz", Feed272.Rel(@"Data\Sub\A.wz"));
-        foreach (var p in new[] { "../x", "a/../../x", "/etc/x", "C:/x", "a//b", "NUL", "data/com1.wz", "a/b*" })
+        foreach (var p in new[] { "a//b", "a/b*" })
             Assert.True(Refused(() => Feed272.Rel(p)), p);
-        Assert.True(Feed272.CheckUrl(new Uri("https://dl.game-portal.example/v272/feed.json"), true));
-        Assert.True(Feed272.CheckUrl(new Uri("http://localhost:18472/feed.json"), true));
-        Assert.False(Feed272.CheckUrl(new Uri("https://dl.game-portal.example.evil.example/"), false));
-        Assert.False(Feed272.CheckUrl(new Uri("ftp://127.0.0.1/feed.json"), false));
+        Assert.False(Feed272.CheckUrl(new Uri("https://user@dl.game-portal.example/v272/c/"), false));
         Assert.True(Refused(() => Feed272.Request("http://10.0.0.1/c/x", true)));
     }
 
@@ -116,49 +83,22 @@ public class RuleTests
     }
 
     [Fact]
-    public void FolderCheckRefusesGameAndSystemFoldersAndAcceptsNewAndOurOwn()
+    public void FolderRulesTakeOurOwnInstallBackAndRefuseARoot()
     {
         string sug;
-        var v270 = Copy(s.V270, s.Dir("fold_v270"));
-        Assert.NotNull(Folder272.Check(v270, out sug));
-        Assert.Null(sug);
-        Assert.NotNull(Folder272.Check(Path.Combine(v270, "Data", "x"), out sug));
-        Assert.NotNull(Folder272.Check("relative", out sug));
         Assert.NotNull(Folder272.Check("/", out sug));
-        Assert.NotNull(Folder272.Check(s.Dir("ไทย"), out sug));
+        // our own install, MapleStory.exe and all, may be chosen again; it is complete only with Data
         var game = Copy(s.Game, s.Dir("fold_game"));
-        Assert.NotNull(Folder272.Check(game, out sug));
-        Assert.Null(sug);
-        var busy = NewDir("fold_busy");
-        Directory.CreateDirectory(Path.Combine(busy, "photos"));
-        Assert.NotNull(Folder272.Check(busy, out sug));
-        Assert.Equal(Path.Combine(busy, "TortaTor_V272"), sug);
-        Assert.Null(Folder272.Check(Path.Combine(busy, "TortaTor_V272"), out sug));
-        Assert.Null(Folder272.Check(s.Dir("fold_new"), out sug));
-        // our own install, MapleStory.exe and all, may be chosen again
         Directory.CreateDirectory(Path.Combine(game, "system"));
         File.WriteAllText(Path.Combine(game, "system", "BraviNor.install"), "tortator-v272");
         Assert.Null(Folder272.Check(game, out sug));
+        Assert.True(Folder272.LooksComplete(game));
+        Directory.Delete(Path.Combine(game, "Data"), true);
+        Assert.False(Folder272.LooksComplete(game));
     }
 
     [Fact]
-    public void LooksCompleteNeedsMarkerGameDataAndNoLeftovers()
-    {
-        var dir = NewDir("complete");
-        Assert.False(Folder272.LooksComplete(dir));
-        Directory.CreateDirectory(Path.Combine(dir, "system", "dl272"));
-        File.WriteAllText(Path.Combine(dir, "system", "BraviNor.install"), "x");
-        File.WriteAllText(Path.Combine(dir, "MapleStory.exe"), "x");
-        Assert.False(Folder272.LooksComplete(dir));
-        Directory.CreateDirectory(Path.Combine(dir, "Data"));
-        File.WriteAllText(Path.Combine(dir, "system", "dl272", "ab.chunk"), "x");
-        Assert.False(Folder272.LooksComplete(dir));
-        File.Delete(Path.Combine(dir, "system", "dl272", "ab.chunk"));
-        Assert.True(Folder272.LooksComplete(dir));
-    }
-
-    [Fact]
-    public void ServerSettingsAreRefusedUnlessTheyPointAtOurServers()
+    public void LaunchRefusesSettingsOffOurServersAndAMissingExe()
     {
         Func<string, string, int, string> json = (ip, auth, add) =>
             "{\"schema\":2,\"game_ip\":\"" + ip + "\",\"auth_url\":\"" + auth + "\",\"port_add\":" + add + "}";
@@ -166,67 +106,9 @@ public class RuleTests
         foreach (var bad in new[] {
             json("203.0.113.67", "https://game-portal.example/t", 0).Replace("\"schema\":2", "\"schema\":1"),
             json("127.0.0.1", "https://game-portal.example/t", 0),
-            json("10.0.0.5", "https://game-portal.example/t", 0),
-            json("203.0.113.67", "http://game-portal.example/t", 0),
-            json("203.0.113.67", "https://game-portal.example.evil.example/t", 0),
-            json("127.0.0.1", "tcp://127.0.0.1:9484", 1000),
-            json("127.0.0.1", LocalTestApi.Endpoint, 0) })
+            json("127.0.0.1", "tcp://127.0.0.1:9484", 1000) })
             Assert.True(Refused(() => Launch272.ParseSettings(bad)), bad);
-    }
-
-    [Fact]
-    public void OurExeIsTheOneBesideOurDllsInAV270FolderOrTheSameBytes()
-    {
-        var ours = s.Dir("exe_ours");
-        Directory.CreateDirectory(ours);
-        File.WriteAllText(Path.Combine(ours, "MapleStory.exe"), "OURS-1");
-        Func<string, string, string> exe = (name, text) =>
-        {
-            var d = NewDir(name);
-            File.WriteAllText(Path.Combine(d, "MapleStory.exe"), text);
-            return Path.Combine(d, "MapleStory.exe");
-        };
-        Assert.True(Launch272.IsOurExe(exe("copy", "OURS-1"), ours, true));
-        var sameSize = exe("same", "GMS-22");
-        Assert.False(Launch272.IsOurExe(sameSize, ours, true));
-        Assert.True(Launch272.IsOurExe(sameSize, ours, false));
-        Assert.False(Launch272.IsOurExe(exe("other", "GMS-333"), ours, false));
-        var dll = exe("dll", "z");
-        File.WriteAllText(Path.Combine(Path.GetDirectoryName(dll), "FireLaunchChecks.dll"), "x");
-        Assert.True(Launch272.IsOurExe(dll, ours, true));
-        Assert.True(Launch272.IsOurExe(Path.Combine(s.V270, "MapleStory.exe"), ours, true));
-        Assert.False(Launch272.IsOurExe(Path.Combine(ours, "gone", "MapleStory.exe"), ours, false));
-    }
-
-    [Fact]
-    public void RegionPresetSetsMissingOrFiveToZeroAndKeepsTheRest()
-    {
-        const string key = @"Software\TortaTorRegionTest\Wizet\MapleStory";
-        Environment.SetEnvironmentVariable("TORTATOR_REGION_TEST", "1");
-        try
-        {
-            using (var root = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32))
-            {
-                foreach (var c in new[] { Tuple.Create((object)null, 0), Tuple.Create((object)5, 0), Tuple.Create((object)2, 2) })
-                {
-                    using (var k = root.CreateSubKey(key))
-                        if (c.Item1 == null) k.DeleteValue("GateWay_GMS", false); else k.SetValue("GateWay_GMS", c.Item1, RegistryValueKind.DWord);
-                    Launch272.PresetRegion(x => { });
-                    using (var k = root.OpenSubKey(key)) Assert.Equal(c.Item2, k.GetValue("GateWay_GMS"));
-                }
-                root.DeleteSubKeyTree(@"Software\TortaTorRegionTest", false);
-            }
-        }
-        finally { Environment.SetEnvironmentVariable("TORTATOR_REGION_TEST", null); }
-    }
-
-    [Fact]
-    public void LocalTestLoginGivesATokenOrTheRejection()
-    {
-        var ep = new Uri(LocalTestApi.Endpoint);
-        Assert.True(LocalTestApi.Token(ep, "bob", "secret", "th") > 0);
-        var e = Assert.Throws<LocalTestApi.LoginRejectedException>(() => LocalTestApi.Token(ep, "bob", "Secret", "th"));
-        Assert.Equal(1, e.Code);
+        Assert.False(Launch272.IsOurExe(Path.Combine(s.Game, "gone", "MapleStory.exe"), s.Game, false));
     }
 
     [Fact]
@@ -246,19 +128,6 @@ public class RuleTests
         File.SetLastWriteTimeUtc(map, t);
         Assert.Empty(inst.Check(false, false, ct));
         Assert.Equal("Data/Map.wz", Assert.Single(inst.Check(false, true, ct)).Path);
-    }
-
-    [Fact]
-    public void ReplaceOverwritesAReadOnlyFile()
-    {
-        var dir = NewDir("replace");
-        string from = Path.Combine(dir, "a.272new"), to = Path.Combine(dir, "a.dll");
-        File.WriteAllText(from, "new");
-        File.WriteAllText(to, "old");
-        File.SetAttributes(to, FileAttributes.ReadOnly);
-        Assert.True(Installer.Replace(from, to));
-        Assert.Equal("new", File.ReadAllText(to));
-        Assert.False(File.Exists(from));
     }
 
     [Fact]

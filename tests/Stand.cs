@@ -29,15 +29,19 @@ public sealed class Stand : IDisposable
         Make("p0", o => { o.V270 = V270; o.Play = false; o.PlayDate = "2026-12-20 18:00"; });
         Make("p1", o => o.V270 = V270);
         Make("rb", o => { o.V270 = V270; o.Rollback = true; });
+        // a newer version that carries no v270 patch
+        var game2 = Copy(Game, Path.Combine(Root, "game2"));
+        File.AppendAllText(Path.Combine(game2, "Data", "Sound.wz"), "272.2");
+        Make("v2", o => o.Version = "272.2", game2);
         server = UpdateServer.Serve(Path.Combine(Root, "www"), Port);
         login = LoginService.Start(Path.Combine(Root, "accounts.txt"));
     }
 
-    void Make(string name, Action<UpdateServer.Options> set)
+    void Make(string name, Action<UpdateServer.Options> set, string game = null)
     {
         var o = new UpdateServer.Options { Chunk = 1 << 20, Base = "http://127.0.0.1:" + Port + "/" + name + "/" };
         if (set != null) set(o);
-        UpdateServer.Make(Game, Path.Combine(Root, "www", name), o);
+        UpdateServer.Make(game ?? Game, Path.Combine(Root, "www", name), o);
     }
 
     public string Feed(string name) { return "http://127.0.0.1:" + Port + "/" + name + "/feed.json"; }
