@@ -110,7 +110,7 @@ public class JobTests
             Directory.CreateDirectory(Path.Combine(d, "Data"));
             using (var f = File.Create(Path.Combine(d, "Data", "Zero.wz"))) f.SetLength(100000000);
         }
-        UpdateServer.Make(game, Path.Combine(s.Root, "www", "est"), new UpdateServer.Options { V270 = s.V270 });
+        s.Make("est", o => o.V270 = s.V270, game);
         var r = s.Run("--headless --estimate --seed " + Q(seed) + " --dir " + Q(dir) + " --feed " + s.Feed("est"));
         Assert.Equal(0, r.Item2);
         Assert.Contains("ESTIMATE full download 0.10 GB", r.Item1);

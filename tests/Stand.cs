@@ -37,7 +37,7 @@ public sealed class Stand : IDisposable
         login = LoginService.Start(Path.Combine(Root, "accounts.txt"));
     }
 
-    void Make(string name, Action<UpdateServer.Options> set, string game = null)
+    public void Make(string name, Action<UpdateServer.Options> set, string game = null)
     {
         var o = new UpdateServer.Options { Chunk = 1 << 20, Base = "http://127.0.0.1:" + Port + "/" + name + "/" };
         if (set != null) set(o);
