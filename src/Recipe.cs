@@ -89,12 +89,12 @@ internal sealed class Recipe
                 // past a multiple of 8 are dropped.
                 var raw = Convert.FromBase64String((string)f["o"]);
                 rf.Ops = new long[raw.Length / 8];
-                Buffer.BlockCopy(raw, 0, rf.Ops, 0, raw.Length);
+                Buffer.BlockCopy(raw, 0, rf.Ops, 0, rf.Ops.Length * 8);
                 rf.Blob = f.ContainsKey("b") ? Chunks(f["b"]) : new List<FeedChunk>();
                 // In each triple the first value is a Base row index, or -1 for no base row; the
-                // other two must be non-negative.
+                // other two must be non-negative; a last triple that is cut short is a bad op too.
                 for (int i = 0; i < rf.Ops.Length; i += 3)
-                    if (rf.Ops[i] >= r.Base.Count || rf.Ops[i] < -1 || rf.Ops[i + 1] < 0 || rf.Ops[i + 2] < 0)
+                    if (i + 2 >= rf.Ops.Length || rf.Ops[i] >= r.Base.Count || rf.Ops[i] < -1 || rf.Ops[i + 1] < 0 || rf.Ops[i + 2] < 0)
                         throw new InvalidDataException("Bad recipe op.");
             }
             r.Files.Add(rf);

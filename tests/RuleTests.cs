@@ -151,6 +151,20 @@ public class RuleTests
     }
 
     [Fact]
+    public void RecipeOpStreamDropsLeftoverBytesAndRefusesACutTriple()
+    {
+        Func<long[], int, byte[]> recipe = (ops, extra) =>
+        {
+            var raw = new byte[ops.Length * 8 + extra];
+            Buffer.BlockCopy(ops, 0, raw, 0, ops.Length * 8);
+            return Encoding.UTF8.GetBytes("{\"kind\":\"tortator-p270\",\"dir\":\"forward\",\"base_version\":\"270\",\"target_version\":\"272\",\"peak_extra\":0,\"base\":[[\"Data/A.wz\",5,\"" + N64
+                + "\"]],\"target\":[[\"Data/A.wz\",6,\"" + N64 + "\"]],\"files\":[{\"o\":\"" + Convert.ToBase64String(raw) + "\"}],\"order\":[0],\"delete\":[]}");
+        };
+        Assert.Equal(new long[] { 0, 0, 5 }, Recipe.Parse(recipe(new long[] { 0, 0, 5 }, 3)).Files[0].Ops);
+        Assert.Throws<InvalidDataException>(() => Recipe.Parse(recipe(new long[] { 0, 0, 5, -1, 0 }, 0)));
+    }
+
+    [Fact]
     public void InPlaceRebuildsAnUnusableV270FileWhole()
     {
         var dir = Copy(s.V270, s.Dir("damaged"));
