@@ -276,7 +276,7 @@ internal sealed class ModeForm272 : Form
             {
                 using (var fb = new FolderBrowserDialog { Description = d,
                            SelectedPath = System.IO.Directory.Exists(b.Text) ? b.Text : "C:\\" })
-                    if (fb.ShowDialog(this) == DialogResult.OK) { b.Text = fb.SelectedPath; Gb(); }
+                    if (fb.ShowDialog(this) == DialogResult.OK) { b.Text = fb.SelectedPath; UpdateHints(); }
             };
             return btn;
         };
@@ -326,7 +326,7 @@ internal sealed class ModeForm272 : Form
         // Height follows the last row: the 36 px buttons plus a 16 px margin.
         ClientSize = new Size(680, y + 52);
 
-        string desktop = System.IO.Path.GetDirectoryName(Application.ExecutablePath);
+        string exeDir = System.IO.Path.GetDirectoryName(Application.ExecutablePath);
         string sug;
         // A saved dir fills the v270 box only for in-place mode and the install box only
         // otherwise, so one saved path is never offered in both.
@@ -334,7 +334,7 @@ internal sealed class ModeForm272 : Form
         tSeed.Text = seed ?? gmss.FirstOrDefault() ?? "";
         // A launcher sitting inside a game folder must not be offered as a NEW folder there.
         tDir.Text = mode != "inplace" && dir != null ? dir
-                  : (Folder272.Check(desktop, out sug) != null ? "C:\\TortaTor_V272" : desktop);
+                  : (Folder272.Check(exeDir, out sug) != null ? "C:\\TortaTor_V272" : exeDir);
         bool canPatch = InPlace.Available(feed);
         // No v270 patch available: option 2 is not selectable.
         rIn.Enabled = canPatch;
@@ -347,13 +347,13 @@ internal sealed class ModeForm272 : Form
         else if (gmss.Count > 0) rSeed.Checked = true;
         else rFull.Checked = true;
 
-        tIn.TextChanged += (s, e) => Gb();
-        tSeed.TextChanged += (s, e) => Gb();
+        tIn.TextChanged += (s, e) => UpdateHints();
+        tSeed.TextChanged += (s, e) => UpdateHints();
         // Entering a box picks its option. The v270 box does not when no patch exists, because
         // option 2 is then disabled.
         tIn.Enter += (s, e) => { if (canPatch) rIn.Checked = true; };
         tSeed.Enter += (s, e) => { rSeed.Checked = true; };
-        Gb();
+        UpdateHints();
 
         ok.Click += (s, e) =>
         {
@@ -384,7 +384,7 @@ internal sealed class ModeForm272 : Form
     /// Rebuilds the three size hints. It runs on every edit of the v270 and seed boxes and after
     /// each browse.
     /// </summary>
-    private void Gb()
+    private void UpdateHints()
     {
         gIn.Text = InPlace.Available(feed)
               ? T2.M("โหลด ~" + T2.Gb(feed.P270Download) + " · ต้องว่าง ~" + T2.Gb(feed.P270Peak), "download ~" + T2.Gb(feed.P270Download) + " · free ~" + T2.Gb(feed.P270Peak))

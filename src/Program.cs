@@ -23,7 +23,7 @@ static class Program272
     /// </summary>
     static readonly object logLock = new object();
     public const string ConfirmMarker = "TORTATOR-STARTCONFIRM-1";
-    public static bool Console2;
+    public static bool LogToConsole;
     public static string ConfirmNonce;
 
     public static void Log(string root, string line)
@@ -31,7 +31,7 @@ static class Program272
         var stamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + line;
         lock (logLock)
         {
-            if (Console2) Console.WriteLine(stamp);
+            if (LogToConsole) Console.WriteLine(stamp);
             // Logging must never throw; a locked or unwritable log file just loses the line.
             try
             {
@@ -211,7 +211,7 @@ static class Program272
     // Headless mode: install/start with a full log and progress, no window.
     static int Headless(string[] args)
     {
-        Console2 = true;
+        LogToConsole = true;
         string dir = Arg(args, "--dir") ?? @"C:\TortaTor_V272";
         string feed = Arg(args, "--feed");
         string mode = Arg(args, "--mode") ?? "full";
