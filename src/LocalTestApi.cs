@@ -199,7 +199,7 @@ internal static class LocalTestApi
                 throw new IOException("Local test login response length is invalid.");
             payload = new byte[(int)payloadLength];
             ReadExactly(stream, payload, 0, payload.Length, deadline);
-            int opcode = (int)payload[0] | ((int)payload[1] << 8);
+            int opcode = payload[0] | (payload[1] << 8);
             int kind = payload[2];
             switch (opcode)
             {

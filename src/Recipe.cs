@@ -63,7 +63,7 @@ internal sealed class Recipe
     public static Recipe Parse(byte[] b)
     {
         var js = new JavaScriptSerializer { MaxJsonLength = int.MaxValue, RecursionLimit = 16 };
-        var d = (System.Collections.Generic.Dictionary<string, object>)js.DeserializeObject(System.Text.Encoding.UTF8.GetString(b));
+        var d = (Dictionary<string, object>)js.DeserializeObject(System.Text.Encoding.UTF8.GetString(b));
         // The "kind" tag is checked before anything else is read, so other JSON fails early with a
         // clear message.
         if ((string)d["kind"] != "tortator-p270") throw new InvalidDataException("Not a TortaTor patch recipe.");
@@ -73,7 +73,7 @@ internal sealed class Recipe
         r.Target = Rows(d["target"]);
         foreach (var it in (System.Collections.IList)d["files"])
         {
-            var f = it as System.Collections.Generic.Dictionary<string, object>;
+            var f = it as Dictionary<string, object>;
             // A non-object entry is kept as null so that Files stays index-aligned with Target.
             if (f == null) { r.Files.Add(null); continue; }
             var rf = new RFile();
